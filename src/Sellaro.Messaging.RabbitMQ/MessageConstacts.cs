@@ -1,0 +1,7 @@
+namespace Sellaro.Messaging
+{
+    public class MessageConstacts
+    {
+        public const string HeaderSource = "source";
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sellaro.Messaging.MessageTopic
+{
+    public interface IUnsubscribe
+    {
+        void Unsubcribe(string scriberId);
+    }
+}
