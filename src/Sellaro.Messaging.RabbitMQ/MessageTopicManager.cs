@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
+using Sellaro.Messaging.MessageTopic;
 
 namespace Sellaro.Messaging;
 

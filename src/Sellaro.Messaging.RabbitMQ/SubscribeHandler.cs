@@ -1,3 +1,5 @@
+using Sellaro.Messaging.MessageTopic;
+
 namespace Sellaro.Messaging;
 
 internal class SubscribeHandler : IDisposable

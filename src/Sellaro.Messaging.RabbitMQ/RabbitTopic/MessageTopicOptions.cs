@@ -1,6 +1,4 @@
 using Microsoft.Extensions.DependencyInjection;
-using Sellaro.Extensions;
-using Sellaro.Options;
 
 namespace Sellaro.Messaging.MessageTopic
 {
