@@ -35,9 +35,12 @@ public class MessageBusTests
         }
     }
 
+    private static readonly Lazy<IConnection> Connection =
+        new(() => new ConnectionFactory { Uri = new Uri(ConnectionString) }.CreateConnection());
+
     private static IModel OpenChannel()
     {
-        return new ConnectionFactory { Uri = new Uri(ConnectionString) }.CreateConnection().CreateModel();
+        return Connection.Value.CreateModel();
     }
 
     [Fact]
