@@ -69,7 +69,7 @@ namespace Sellaro.Messaging
             properties.MessageId = messageData.MsgId ?? Guid.NewGuid().ToString();
 
             model.BasicPublish(ExchangeName, _routeKey, properties, jsonBytes);
-            _logger.LogInformation(121, "发送消息: {messageType}", messageData.Type);
+            _logger.LogInformation(MessageLogging.EventPublish, "发送消息: {messageType}", messageData.Type);
         }
     }
 

@@ -35,7 +35,7 @@ namespace Sellaro.Messaging
             }
             catch (Exception ex)
             {
-                _logger.LogError(113, ex, "basicack failed");
+                _logger.LogError(MessageLogging.EventAckMessage, ex, "basicack failed");
             }
         }
 
@@ -47,7 +47,7 @@ namespace Sellaro.Messaging
             }
             catch(Exception ex)
             {
-                _logger.LogError(112, ex, "receover failed");
+                _logger.LogError(MessageLogging.EventRecoverMessage, ex, "receover failed");
             }
         }
 

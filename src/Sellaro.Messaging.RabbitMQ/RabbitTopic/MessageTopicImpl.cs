@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Sellaro.Messaging.MessageTopic
 {
-    [ProviderAlias("velvatix.msg.topic")]
+    [ProviderAlias(MessageLogging.LogMessageTopic)]
     public class MessageTopicImpl : IDisposable, IUnsubscribe, IMessageTopic
     {
         private readonly ILogger<MessageTopicImpl> _logger;
@@ -37,7 +37,7 @@ namespace Sellaro.Messaging.MessageTopic
 
         public IDisposable SubscribeMessage(string topic, string queueName, Func<object, Task<bool>> handler)
         {
-            _logger.LogTrace(201, $"注册主题{topic}.");
+            _logger.LogTrace(MessageLogging.EventSubscriptionHandler, $"注册主题{topic}.");
             return _messageTopicManager.GetSubscriber(topic,queueName,(data,e) =>
             {
                 return handler(data);
