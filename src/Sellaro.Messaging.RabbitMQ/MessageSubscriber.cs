@@ -34,10 +34,7 @@ internal class MessageSubscriber
         _queueName = queueName;
         _handler = eventHandler;
 
-        _logger = logger;
-        _connection = connection;
         _type = "topic";
-        _queueName = queueName;
         _routeKey = exchangeName;
         ExchangeName = exchangeName;
 
